@@ -1,0 +1,9 @@
+namespace IMOview {
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting
+    }
+}

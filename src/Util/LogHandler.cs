@@ -1,0 +1,3 @@
+namespace IMOview.Util {
+    public delegate void LogHandler(LogItem logItem);
+}
