@@ -186,6 +186,36 @@ namespace IMOview {
                 streamAdapter.ReadTimeout = Timeout.Infinite; // if we don't do this, the device will time out before printing the welcome message
                 timeoutAdjusted = true;
             }
+
+            // The name stands before the first colon; a missing or unreadable field throws before
+            // any property is set (ExecuteSynchronously traces it and the connection stays open).
+            int colon = line.IndexOf(':');
+            if(colon < 0) return;
+            var fields = new StringSplitter(line.Substring(colon + 1), ',');
+            switch(line.Substring(0, colon)) {
+                case "FIRMWARE":
+                    string newVersion = fields.ReadNext(), newSerialNumber = fields.ReadNext(), newBuildDate = fields.ReadNext();
+                    Version = newVersion;
+                    SerialNumber = newSerialNumber;
+                    BuildDate = newBuildDate;
+                    break;
+                case "STATUS":
+                    long newClock = long.Parse(fields.ReadNext());
+                    string auto = fields.ReadNext();
+                    if(auto != "ON" && auto != "OFF")
+                        throw new FormatException("AutoInt is neither ON nor OFF: " + auto);
+                    int[] values = new int[5];
+                    for(int i = 0; i < values.Length; i++)
+                        values[i] = int.Parse(fields.ReadNext());
+                    Clock = newClock;
+                    AutoInt = auto == "ON";
+                    IntTime = values[0];
+                    ManualIntTime = values[1];
+                    LBThreshold = values[2];
+                    UBThreshold = values[3];
+                    IdealThreshold = values[4];
+                    break;
+            }
         }
 
         public void Close()
@@ -299,6 +329,7 @@ namespace IMOview {
             lock(locker)
             {
                 logger.Log("RequestStatus");
+                transport.WriteLine("STATUS");
             }
         }
 

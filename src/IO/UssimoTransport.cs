@@ -123,6 +123,7 @@ namespace IMOview.IO
 		}
 
 		private Queue<string> lineQueue = new Queue<string>();
+		private object writeLocker = new object();
 		public void WriteLine(string nextLine)
 		{
 			// Ensure outgoing lines are sent in the order that WriteLine(..) is called.
@@ -131,20 +132,25 @@ namespace IMOview.IO
 
 			ThreadPooling.QueueUserWorkItem(delegate
 			{
-				string line;
-				// Each work item takes whichever line is at the head, so the queue fixes the order
-				// lines are taken out.
-				lock( lineQueue )
-					line = lineQueue.Dequeue();
-				logger.LogFine("SendingLine", line);
-				byte[] buffer = Encoding.UTF8.GetBytes(line + "\r\n");
-				try
+				// Each work item takes whichever line is at the head and writes it before the next
+				// item may take one, so lines reach the stream in the order they were queued.
+				// lineQueue is not held while writing, so a failed write that disposes under
+				// 'locker' never blocks a LineArrived listener that calls WriteLine.
+				lock( writeLocker )
 				{
-					stream.Write(buffer, 0, buffer.Length);
-				}
-				catch( Exception exc )
-				{
-					DoDispose(exc);
+					string line;
+					lock( lineQueue )
+						line = lineQueue.Dequeue();
+					logger.LogFine("SendingLine", line);
+					byte[] buffer = Encoding.UTF8.GetBytes(line + "\r\n");
+					try
+					{
+						stream.Write(buffer, 0, buffer.Length);
+					}
+					catch( Exception exc )
+					{
+						DoDispose(exc);
+					}
 				}
 			}
 			);
