@@ -99,7 +99,6 @@ namespace IMOview {
                     // Reset so the first line from the new connection lifts the read timeout
                     // again.
                     timeoutAdjusted = false;
-                    SetConnectionState(ConnectionState.Connecting);
 
                     // try to parse location
                     if(!location.Contains(':') && location.StartsWith("COM", StringComparison.OrdinalIgnoreCase))
@@ -117,6 +116,7 @@ namespace IMOview {
                         stream = new TcpStream(hostPart[0], port);
                     }
 
+                    SetConnectionState(ConnectionState.Connecting);
                     streamAdapter = stream; // stored so we can unsubscribe from StreamAdapter.Logging when closed
                     //^ note: if we don't do this and StreamAdapter.Logging referes to this.Logging,
                     //^       there's a race condition: queued work items call this.Logging implicitly when logging which prevents automatic collection
