@@ -192,11 +192,19 @@ namespace IMOview.Tests {
             using(var peer = new Peer()) {
                 Assert.Null(Open(peer.Location));
                 peer.Accept();
-                for(int i = 1; i <= 100; i++)
-                    unit.SetThresholds(i, 1000 + i);
-                for(int i = 1; i <= 100; i++) {
-                    Assert.Equal("LB " + i, peer.ReadLine());
-                    Assert.Equal("UB " + (1000 + i), peer.ReadLine());
+                // A slow Logging listener, such as one that prints, as lines are sent.
+                LogHandler slowListener = item => { if(item.Category == "SendingLine") Thread.Sleep(Random.Shared.Next(3)); };
+                unit.Logging += slowListener;
+                try {
+                    for(int i = 1; i <= 100; i++)
+                        unit.SetThresholds(i, 1000 + i);
+                    for(int i = 1; i <= 100; i++) {
+                        Assert.Equal("LB " + i, peer.ReadLine());
+                        Assert.Equal("UB " + (1000 + i), peer.ReadLine());
+                    }
+                }
+                finally {
+                    unit.Logging -= slowListener;
                 }
             }
         }
