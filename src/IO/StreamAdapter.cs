@@ -52,7 +52,6 @@ namespace IMOview.IO
 		public override bool CanRead { get { return true; } }
 		public override bool CanWrite { get { return true; } }
 		public override bool CanSeek { get { return false; } }
-		public override bool CanTimeout { get { return true; } }
 		public override long Length { get { throw new NotSupportedException(); } }
 		public override long Position
 		{
