@@ -235,6 +235,8 @@ namespace IMOview.Tests {
                 unit.RequestStatus();
                 WaitFor(() => unit.ManualIntTime == 400);
                 Assert.True(device.HasReceived("SAVE"));
+                unit.Close();
+                WaitFor(() => unit.ConnectionState == ConnectionState.Disconnected);
             }
             using(var device = new Device(directory)) {
                 Assert.Null(Open(device.Location));
