@@ -68,12 +68,19 @@ namespace IMOview.Tests {
             return error;
         }
 
+        /// <summary>Opens over TCP to a new peer and returns the peer, connected.</summary>
+        static Peer Connect()
+        {
+            var peer = new Peer();
+            Assert.Null(Open(peer.Location));
+            peer.Accept();
+            return peer;
+        }
+
         [Fact]
         public void OpenAndCloseOverTcpPassThroughEachStateAndLogEachPart()
         {
-            using(var peer = new Peer()) {
-                Assert.Null(Open(peer.Location));
-                peer.Accept();
+            using(var peer = Connect()) {
                 Assert.Equal(new[] { ConnectionState.Connecting, ConnectionState.Connected }, States());
 
                 unit.Close();
@@ -110,9 +117,7 @@ namespace IMOview.Tests {
         [Fact]
         public void PeerClosingTheConnectionEndsIt()
         {
-            using(var peer = new Peer()) {
-                Assert.Null(Open(peer.Location));
-                peer.Accept();
+            using(var peer = Connect()) {
                 peer.Dispose();
                 WaitFor(() => unit.ConnectionState == ConnectionState.Disconnected);
             }
@@ -121,16 +126,12 @@ namespace IMOview.Tests {
         [Fact]
         public void NoLineWithinFiveSecondsEndsTheConnectionButTheFirstLineLiftsTheTimeout()
         {
-            using(var peer = new Peer()) {
-                var watch = Stopwatch.StartNew();
-                Assert.Null(Open(peer.Location));
-                peer.Accept();
+            var watch = Stopwatch.StartNew();
+            using(var peer = Connect()) {
                 WaitFor(() => unit.ConnectionState == ConnectionState.Disconnected);
                 Assert.InRange(watch.ElapsedMilliseconds, 4500, 9000);
             }
-            using(var peer = new Peer()) {
-                Assert.Null(Open(peer.Location));
-                peer.Accept();
+            using(var peer = Connect()) {
                 peer.Send("Welcome\r\n");
                 Thread.Sleep(6000);
                 Assert.Equal(ConnectionState.Connected, unit.ConnectionState);
@@ -151,9 +152,7 @@ namespace IMOview.Tests {
         [Fact]
         public void ALineSplitOverTwoReadsArrivesWholeAndCrLfGivesNoEmptyLine()
         {
-            using(var peer = new Peer()) {
-                Assert.Null(Open(peer.Location));
-                peer.Accept();
+            using(var peer = Connect()) {
                 peer.Send("FIRMWARE: 9.9-split, SN-SPLIT");
                 Thread.Sleep(300);
                 peer.Send(", 2026-12-13 10:00:00\r\n");
@@ -167,9 +166,7 @@ namespace IMOview.Tests {
         [Fact]
         public void AMalformedReplyChangesNothingAndLeavesTheConnectionOpen()
         {
-            using(var peer = new Peer()) {
-                Assert.Null(Open(peer.Location));
-                peer.Accept();
+            using(var peer = Connect()) {
                 peer.Send("STATUS: 10, ON, 100, 100, 100, 900, 633\r\n");
                 WaitFor(() => unit.Clock == 10);
                 peer.Send("STATUS: 20, MAYBE, 200, 200, 100, 900, 633\r\n" +
@@ -189,9 +186,7 @@ namespace IMOview.Tests {
         [Fact]
         public void LinesReachTheDeviceInTheOrderTheyWereWritten()
         {
-            using(var peer = new Peer()) {
-                Assert.Null(Open(peer.Location));
-                peer.Accept();
+            using(var peer = Connect()) {
                 // A slow Logging listener, such as one that prints, as lines are sent.
                 LogHandler slowListener = item => { if(item.Category == "SendingLine") Thread.Sleep(Random.Shared.Next(3)); };
                 unit.Logging += slowListener;
