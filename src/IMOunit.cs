@@ -171,12 +171,15 @@ namespace IMOview {
         void Transport_Logging(LogItem logItem) { logItem.AddParent("Transport"); logger.Log(logItem); }
         void Transport_Closed(Exception exc)
         {
-            SetConnectionState(ConnectionState.Disconnected);
-            {   StreamAdapter localStream = streamAdapter;
-                if(localStream != null) localStream.Logging -= streamLogHandler;
+            // Runs on the transport's thread; under 'locker', and cleans up before Disconnected is
+            // raised, so an Open that follows at once keeps its new stream and transport.
+            lock(locker) {
+                {   StreamAdapter localStream = streamAdapter;
+                    if(localStream != null) localStream.Logging -= streamLogHandler;
+                }
+                Statics.SafelyDispose(transport, streamAdapter);
+                SetConnectionState(ConnectionState.Disconnected);
             }
-            // Runs on the transport's thread without taking 'locker'.
-            Statics.SafelyDispose(transport, streamAdapter);
         }
 
         void Transport_LineArrived(DateTime timestamp, string line) {
@@ -233,8 +236,10 @@ namespace IMOview {
                         transport.Dispose(); // this closes the stream but doesn't lock
                     });
 
+                    // Closed has usually set Disconnected already, and an Open may have followed.
                     lock(locker)
-                        SetConnectionState(ConnectionState.Disconnected);
+                        if(connectionState == ConnectionState.Disconnecting)
+                            SetConnectionState(ConnectionState.Disconnected);
                 };
                 ThreadPooling.QueueUserWorkItem(work);  // don't lock transport by requesting this on the caller thread
             }

@@ -115,10 +115,37 @@ namespace IMOview.Tests {
         }
 
         [Fact]
-        public void PeerClosingTheConnectionEndsIt()
+        public void PeerClosingTheConnectionEndsItAndACallerMayReopenAtOnce()
         {
             using(var peer = Connect()) {
                 peer.Dispose();
+                WaitFor(() => unit.ConnectionState == ConnectionState.Disconnected);
+            }
+
+            // Reopens from the Disconnected event, once after the peer ends and once after Close.
+            foreach(bool byClose in new[] { false, true })
+            using(var first = Connect())
+            using(var second = new Peer()) {
+                Exception error = null;
+                var reopened = new ManualResetEventSlim();
+                Action<ConnectionState> reopen = null;
+                reopen = state => {
+                    if(state != ConnectionState.Disconnected) return;
+                    unit.ConnectionStateChanged -= reopen;
+                    unit.Location = second.Location;
+                    unit.Open(reopened.Set, exc => { error = exc; reopened.Set(); });
+                };
+                unit.ConnectionStateChanged += reopen;
+                lock(states) states.Clear();
+                if(byClose) unit.Close(); else first.Dispose();
+                Assert.True(reopened.Wait(10000));
+                Assert.Null(error);
+                second.Accept();
+                unit.RequestStatus();
+                Assert.Equal("STATUS", second.ReadLine());
+                Assert.Equal((byClose ? new[] { ConnectionState.Disconnecting } : new ConnectionState[0])
+                             .Concat(new[] { ConnectionState.Disconnected, ConnectionState.Connecting, ConnectionState.Connected }), States());
+                unit.Close();
                 WaitFor(() => unit.ConnectionState == ConnectionState.Disconnected);
             }
         }
@@ -217,9 +244,9 @@ namespace IMOview.Tests {
                 unit.SetManualIntTime(250);
                 unit.SetThresholds(50, 80); // refused by the device if UB 80 came before LB 50
                 unit.RequestStatus();
-                WaitFor(() => unit.ManualIntTime == 250 && unit.LBThreshold == 50);
-                Assert.Equal(new object[] { false, 250, 80, 70 },
-                             new object[] { unit.AutoInt, unit.IntTime, unit.UBThreshold, unit.IdealThreshold });
+                WaitFor(() => unit.ManualIntTime == 250 && unit.IdealThreshold == 70); // IdealThreshold is set last
+                Assert.Equal(new object[] { false, 250, 50, 80 },
+                             new object[] { unit.AutoInt, unit.IntTime, unit.LBThreshold, unit.UBThreshold });
                 Assert.True(unit.Clock > 0);
                 foreach(string name in new[] { "Clock", "AutoInt", "IntTime", "ManualIntTime", "LBThreshold", "UBThreshold", "IdealThreshold" })
                     Assert.True(Changed(name + "=" + typeof(IMOunit).GetProperty(name).GetValue(unit)), name);

@@ -11,8 +11,8 @@ namespace IMOview.Util {
         private object locker = new object();
         private Signal nextSignal;
 
-        [ThreadStatic]
-        private static Signal staticCurrentSignal;
+        /// <summary>This lock's Signal for each thread that entered it, so nested locks keep their own.</summary>
+        private ThreadLocal<Signal> currentSignal = new ThreadLocal<Signal>();
 
         public void Enter() {
             Signal mySignal = new Signal();
@@ -40,13 +40,13 @@ namespace IMOview.Util {
                 }
             }
             finally {  // in case Monitor.Wait() throws while it's waiting
-                staticCurrentSignal = mySignal; // you can only execute Exit() from the thread that called Enter()
+                currentSignal.Value = mySignal; // you can only execute Exit() from the thread that called Enter()
             }
         }
 
         public void Exit() {
             // Exit on a thread that never called Enter finds null and does nothing.
-            Signal mySignal = staticCurrentSignal;
+            Signal mySignal = currentSignal.Value;
             if(mySignal == null)
                 return;
 
