@@ -44,7 +44,9 @@ namespace IMOview.Tests {
 
         public void Dispose()
         {
-            if(unit.ConnectionState == ConnectionState.Connected) unit.Close();
+            // The peer's end may reach the unit between the check and Close.
+            if(unit.ConnectionState == ConnectionState.Connected)
+                try { unit.Close(); } catch(InvalidOperationException) { }
             WaitFor(() => unit.ConnectionState == ConnectionState.Disconnected);
         }
 
@@ -244,7 +246,7 @@ namespace IMOview.Tests {
                 unit.SetManualIntTime(250);
                 unit.SetThresholds(50, 80); // refused by the device if UB 80 came before LB 50
                 unit.RequestStatus();
-                WaitFor(() => unit.ManualIntTime == 250 && unit.IdealThreshold == 70); // IdealThreshold is set last
+                WaitFor(() => unit.ManualIntTime == 250 && Changed("IdealThreshold=70")); // the last change a STATUS reply raises
                 Assert.Equal(new object[] { false, 250, 50, 80 },
                              new object[] { unit.AutoInt, unit.IntTime, unit.LBThreshold, unit.UBThreshold });
                 Assert.True(unit.Clock > 0);
