@@ -145,7 +145,7 @@ namespace IMOview {
                             success();
                         }
                     }
-                    catch(Exception excToAvoidAnonClass) {
+                    catch(Exception exc) {
                         // Any failure while opening returns to Disconnected and detaches log
                         // handlers so the stream and transport don't keep this instance reachable.
                         lock(locker) {
@@ -155,7 +155,7 @@ namespace IMOview {
                             if(transport != null) {
                                 transport.Logging -= transportLogHandler; // ditto
                             }
-                            failure(excToAvoidAnonClass);
+                            failure(exc);
                         }
                     }
                 });
