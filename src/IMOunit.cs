@@ -106,14 +106,14 @@ namespace IMOview {
                     else
                     {
                         // parse TCP
-                        var hostPart = location.Split(':');
+                        var locationParts = location.Split(':');
                         int port;
                         // Exactly one colon is required, e.g. "host:5000" gives port 5000;
                         // "a:b:5000" or a non-numeric port is rejected.
-                        if(hostPart.Length != 2 || !int.TryParse(hostPart[1], out port))
+                        if(locationParts.Length != 2 || !int.TryParse(locationParts[1], out port))
                             throw new InvalidOperationException("'Location' is not in form 'host:port' or 'COMx'");
 
-                        stream = new TcpStream(hostPart[0], port);
+                        stream = new TcpStream(locationParts[0], port);
                     }
 
                     SetConnectionState(ConnectionState.Connecting);
