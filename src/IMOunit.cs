@@ -174,9 +174,7 @@ namespace IMOview {
             // Runs on the transport's thread; under 'locker', and cleans up before Disconnected is
             // raised, so an Open that follows at once keeps its new stream and transport.
             lock(locker) {
-                {   StreamAdapter localStream = streamAdapter;
-                    if(localStream != null) localStream.Logging -= streamLogHandler;
-                }
+                if(streamAdapter != null) streamAdapter.Logging -= streamLogHandler;
                 Statics.SafelyDispose(transport, streamAdapter);
                 SetConnectionState(ConnectionState.Disconnected);
             }
